@@ -12,8 +12,6 @@ using Lorvolin.Bus.Asx.FW.RegistryLib;
 using Lorvolin.Bus.Asx.FW.APLogLib;
 using Lorvolin.Bus.Asx.FW.Common;
 using Lorvolin.Bus.Asx.FW.SVControlLib;
-using Lorvolin.Bus.Asx.FW.ServiceManagerLib;
-using Lorvolin.Bus.Asx.FW.DeviceLib;
 using Lorvolin.Bus.Asx.FW.Equipments;
 using System.Data.SqlClient;
 using System.Data.Common;

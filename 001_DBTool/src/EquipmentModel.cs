@@ -1175,6 +1175,10 @@ namespace DBTool
                 return _equipmentName;
             }
         }
+        public EquipmentModel()
+        {
+        }
+
         /// <param name="source">コピー元の設備情報</param>
         public EquipmentModel(EquipmentModel source)
         {

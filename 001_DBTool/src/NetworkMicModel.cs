@@ -69,6 +69,10 @@ namespace DBTool
         }
         #endregion
 
+        public NetworkMicModel()
+        {
+        }
+
         /// <param name="source">コピー元のネットワークマイク情報</param>
         public NetworkMicModel(NetworkMicModel source)
         {

@@ -1,5 +1,19 @@
 namespace DBTool {
     /// <summary>
+    /// DBアクセス処理結果
+    /// </summary>
+    public static class Const {
+        /// <summary>
+        /// 正常終了
+        /// </summary>
+        public const int DB_RESULT_SUCCESS = 0;
+        /// <summary>
+        /// 処理失敗
+        /// </summary>
+        public const int DB_RESULT_ERROR = 1;
+    }
+
+    /// <summary>
     /// 保守処理の戻り値
     /// </summary>
     public enum MaintenanceRet {

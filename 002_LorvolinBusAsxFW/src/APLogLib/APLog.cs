@@ -36,7 +36,47 @@ namespace Lorvolin.Bus.Asx.FW.APLogLib
             /// デバッグ
             /// </summary>
             Debug = 3,
+            /// <summary>
+            /// エラー(Errorの別名)
+            /// </summary>
+            ERROR = Error,
+            /// <summary>
+            /// エラー(Errorの別名)
+            /// </summary>
+            ERR = Error,
+            /// <summary>
+            /// 情報(Informationの別名)
+            /// </summary>
+            INFO = Information,
+            /// <summary>
+            /// デバッグ(Debugの別名)
+            /// </summary>
+            DEBUB = Debug,
+            /// <summary>
+            /// トレース(Debugの別名)
+            /// </summary>
+            TRACE = Debug,
         }
+
+        /// <summary>
+        /// ログID
+        /// </summary>
+        public static class LogCategory
+        {
+            /// <summary>
+            /// 処理トレース
+            /// </summary>
+            public const string TRACE = "TRACE";
+            /// <summary>
+            /// SQLトレース
+            /// </summary>
+            public const string SQL_TRACE = "SQLTRACE";
+        }
+
+        /// <summary>
+        /// 処理トレースのログID
+        /// </summary>
+        public const string TRACE_LOG = LogCategory.TRACE;
 
         #endregion
         #region プロパティ・メンバ

@@ -128,8 +128,8 @@ namespace Lorvolin.Bus.Asx.FW.APLogLib
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
             string filePath = assembly.Location;
-            // The result has no trailing backslash; callers append "\aplxml".
-            int idx = filePath.LastIndexOf('\\');
+            // The result has no trailing separator; callers append "\aplxml".
+            int idx = filePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
             string path = filePath.Substring(0, idx);
             return path;
         }

@@ -457,9 +457,9 @@ namespace Lorvolin.Bus.Asx.FW.Common
         {
             Assembly assembly = Assembly.GetExecutingAssembly();
             string filePath = assembly.Location;
-            // Cuts at the last backslash, so the result has no trailing separator and callers
+            // Cuts at the last directory separator, so the result has no trailing separator and callers
             // append "\name".
-            int idx = filePath.LastIndexOf('\\');
+            int idx = filePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
             string path = filePath.Substring(0, idx);
             return path;
         }

@@ -115,6 +115,20 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 			get{return _isOpen;}
 		}
 
+		/// <summary>
+		/// 最後に受信したデータを取得します。
+		/// </summary>
+		public byte[] ReceiveData
+		{
+			get
+			{
+				lock (_receiveDataLock)
+				{
+					return _receiveData;
+				}
+			}
+		}
+
         #endregion プロパティ
 
         #region イベント

@@ -9,7 +9,7 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
     public class CompleteAcceptEventArgs : EventArgs
     {
         /// <summary>
-        /// Stored but exposed by no member. It is null when the listener reports an accept failure.
+        /// Exposed by SocketClient. It is null when the listener reports an accept failure.
         /// </summary>
         private AsyncSocketClient _socketClient;
 
@@ -20,6 +20,14 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
         public CompleteAcceptEventArgs(AsyncSocketClient socketClient)
         {
             _socketClient = socketClient;
+        }
+
+        /// <summary>
+        /// 接続を受け付けたソケット通信クライアントを取得します（受け付けに失敗した時は null）。
+        /// </summary>
+        public AsyncSocketClient SocketClient
+        {
+            get { return _socketClient; }
         }
     }
 }

@@ -126,7 +126,55 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 				_defaultMaxReceiveBytes = value;
 			}
 		}
+
+		/// <summary>
+		/// クライアントからの接続を待機するポート番号を取得または設定します。
+		/// </summary>
+		[DefaultValue(MinListenPortNo)]
+		[Description("クライアントからの接続を待機するポート番号を取得または設定します。")]
+		public int ListenPortNo
+		{
+			get
+			{
+				return _listenPortNo;
+			}
+			set
+			{
+				if (_isStarted)
+				{
+					throw new SocketSettingAccessViolateException("ListenPortNo");
+				}
+				if (value < MinListenPortNo || value > MaxListenPortNo)
+				{
+					var message = string.Format("指定できる範囲は{0}から{1}の範囲です。", MinListenPortNo, MaxListenPortNo);
+					throw new ArgumentOutOfRangeException("ListenPortNo", value, message);
+				}
+				_listenPortNo = value;
+			}
+		}
+
+		/// <summary>
+		/// 受信待機スレッドで発生したエラー情報を取得します（CompleteAccept のクライアントが null の時に参照します）。
+		/// </summary>
+		[Browsable(false)]
+		public Exception ListenError
+		{
+			get
+			{
+				// Kept after Stop, so the error stays readable until the next Start.
+				return (_listener == null) ? null : _listener.ListenError;
+			}
+		}
 		#endregion プロパティ
+
+		#region イベント
+
+		/// <summary>
+		/// クライアントからの接続を受け付けた時に発生するイベントです。
+		/// </summary>
+		public event EventHandler<CompleteAcceptEventArgs> CompleteAccept;
+
+		#endregion イベント
 
 		#region 変数宣言
 
@@ -140,6 +188,11 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 		/// </summary>
 		private int _maxClient = SocketServerComponent.ClientUnlimited;
 
+		/// <summary>
+		/// 接続を待機するポート番号を格納するフィードです。
+		/// </summary>
+		private int _listenPortNo = SocketServerComponent.MinListenPortNo;
+
         /// <summary>
         /// Socket毎の、一度に受信できる最大バイト数のデフォルトを格納するフィードです
         /// </summary>
@@ -150,6 +203,11 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 		/// </summary>
 		private bool _isStarted = false;
 
+		/// <summary>
+		/// 接続を待機するリスナーを格納するフィードです。
+		/// </summary>
+		private AsyncTcpListener _listener = null;
+
         /// <summary>
 		/// デザインタイムが使用するフィードです。
 		/// </summary>
@@ -158,6 +216,58 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
         #endregion 変数宣言
 
         #region メソッド
+
+        /// <summary>
+        /// クライアントからの接続の待機を開始します。
+        /// </summary>
+        public void Start()
+        {
+            //ロギング用メソッドの呼び出し
+            APLog.Print("TRACE", APLog.LogLevel.Debug, "SocketServerComponent.Start()");
+
+            if (_isStarted)
+            {
+                return;
+            }
+
+            _listener = new AsyncTcpListener(this, new TcpListener(ListenIPAddress, _listenPortNo));
+            _listener.CompleteAccept += new EventHandler<CompleteAcceptEventArgs>(listener_CompleteAccept);
+
+            // Set before the listener starts, so settings are locked before any client reads them.
+            _isStarted = true;
+            _listener.Start();
+        }
+
+        /// <summary>
+        /// クライアントからの接続の待機を停止し、接続中のクライアントを切断します。
+        /// </summary>
+        public void Stop()
+        {
+            //ロギング用メソッドの呼び出し
+            APLog.Print("TRACE", APLog.LogLevel.Debug, "SocketServerComponent.Stop()");
+
+            if (_isStarted == false)
+            {
+                return;
+            }
+
+            // Dispose stops the listener when it is open.
+            _listener.Dispose();
+            _isStarted = false;
+        }
+
+        /// <summary>
+        /// AsyncTcpListenerからのCompleteAcceptイベント発生時のハンドリングメソッドです。
+        /// </summary>
+        /// <param name="sender">イベントが発生したAsyncTcpListener。</param>
+        /// <param name="e">CompleteAcceptEventArgs。</param>
+        private void listener_CompleteAccept(object sender, CompleteAcceptEventArgs e)
+        {
+            if (CompleteAccept != null)
+            {
+                CompleteAccept(this, e);
+            }
+        }
 
         /// <summary>
         /// <see cref="Component"/> によって使用されているすべてのリソースをクリーンアップします。
@@ -170,6 +280,10 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing && _isStarted)
+            {
+                Stop();
             }
             base.Dispose(disposing); 
         }
