@@ -595,7 +595,7 @@ namespace DBTool
                 }
                 else if (_result.Equals(1) || _result.Equals(10)) // エラーの場合は処理を終了する
                 {
-                    _SQLSvrConn.Close();
+                    _SQLSvrConn?.Close();
                     return;
                 }
 
