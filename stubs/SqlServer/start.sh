@@ -7,7 +7,7 @@ port=${SQLSERVER_PORT:-14330}
 data=${SQLSERVER_DATA:-${TMPDIR:-/tmp}/dbtool-sqlserver}
 if (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then exit 0; fi
 mkdir -p "$data"
-MONO_IOMAP=all nohup mono "$here/bin/Debug/net48/SqlServer.exe" --port "$port" --data "$data" > "$data/standin.log" 2>&1 &
+MONO_IOMAP=all setsid mono "$here/bin/Debug/net48/SqlServer.exe" --port "$port" --data "$data" < /dev/null > "$data/standin.log" 2>&1 &
 for _ in $(seq 1 100); do
   if (exec 3<>/dev/tcp/127.0.0.1/"$port") 2>/dev/null; then exit 0; fi
   sleep 0.2
