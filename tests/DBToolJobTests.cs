@@ -106,11 +106,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// Puts the paths in the form, presses Execute, answers its message boxes with OK and
-        /// returns the status once both workers are done.
+        /// As Program.Main: creates the procedures, then the form. Puts the paths in the form,
+        /// presses Execute, answers its message boxes with OK and returns the status once both
+        /// workers are done.
         /// </summary>
         private static string Execute(string source, string target)
         {
+            new SqlMaintenance().CreateSPASDBconv();
             using (DBToolForm form = new DBToolForm(11))
             using (Timer answer = new Timer { Interval = 200 })
             {
