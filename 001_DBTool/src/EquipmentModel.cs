@@ -1175,6 +1175,9 @@ namespace DBTool
                 return _equipmentName;
             }
         }
+        /// <summary>
+        /// 新しい設備情報を作成する
+        /// </summary>
         public EquipmentModel()
         {
         }

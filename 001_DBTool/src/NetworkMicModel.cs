@@ -69,6 +69,9 @@ namespace DBTool
         }
         #endregion
 
+        /// <summary>
+        /// 新しいネットワークマイク情報を作成する
+        /// </summary>
         public NetworkMicModel()
         {
         }

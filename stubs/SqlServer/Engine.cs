@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs).
 // Runs the parsed T-SQL: control flow, variables, expressions, procedures and the
 // database-level statements (USE, CREATE/DROP/ALTER DATABASE, RESTORE).
 using System;

@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs).
 // One client connection: PRELOGIN, LOGIN7, and the requests that follow (SQL batch, RPC,
 // transaction manager, attention). The T-SQL itself is run by Engine.cs and Sqlite.cs.
 using System;

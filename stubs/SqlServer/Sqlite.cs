@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs).
 // Runs statements on SQLite: rewrites T-SQL names and literals, answers the catalog views
 // from SQLite's own catalog, copies tables across databases, and reads the results back.
 using System;

@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs).
 // The databases: one SQLite file per database in the data folder, and the backup files.
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs).
 // The T-SQL subset: tokens, statements, expressions and the parser that builds them.
 using System;
 using System.Collections.Generic;

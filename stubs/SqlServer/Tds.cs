@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs).
 // TDS 7.4 wire format: packets, the request readers and the reply token writer.
 using System;
 using System.Collections.Generic;
