@@ -32,7 +32,7 @@ namespace Tests
         private static string WriteServerBackup(string name, int maps)
         {
             string path = Path.Combine(FwSandbox.NewFolder(), "temp.bak");
-            File.WriteAllBytes(path, Backups.ServerBackup(name, name.Split('-')[1], maps));
+            File.WriteAllBytes(path, Backups.ServerBackup(name, maps));
             return path;
         }
 
