@@ -33,6 +33,7 @@ namespace Tests
                 Version("ASM200BACKUP"),
                 Version("ASM100BACKUP"),
                 Version("ASM200REPORT"),
+                Version("ASM300V100BACKUP"),
             };
             foreach (string header in headers)
             {

@@ -55,6 +55,17 @@ namespace Tests
             Assert.DoesNotContain("line2", File.ReadAllText(live));
         }
 
+        [Fact]
+        public void APLogKeepsWritingWhenApLogFileNumberIsZeroAndNoRotatedFileExists()
+        {
+            string dir = FwSandbox.NewFolder();
+            string log = Path.Combine(dir, "log");
+            FwSandbox.Run(dir, new Dictionary<string, string> { { "ApLog.xml", FwSandbox.ApLogXml(3, 0, 0, log) } }, PrintThreeLinesSecondsApart);
+
+            string[] rotated = Directory.GetFiles(log, "*_*.log");
+            Assert.Contains("line3", File.ReadAllText(Directory.GetFiles(log).Except(rotated).Single()));
+        }
+
         private static void PrintThreeLinesSecondsApart()
         {
             for (int i = 1; i <= 3; i++)
@@ -142,6 +153,28 @@ namespace Tests
                 + "|Data Source=(local)\\ASM200;Initial Catalog=ASDB_conv;Integrated Security=SSPI;"
                 + "|Server=host\\ASM200;Initial Catalog=master;Integrated Security=false;User ID=sa;Password=standin;"
                 + "|ArgumentException", result);
+        }
+
+        [Fact]
+        public void ExecTransCommandThrowsWhenTheDatabaseDoesNotOpen()
+        {
+            string dir = FwSandbox.NewFolder();
+            string xml = "<Connections>"
+                + Connection("Default", "DataSource", "(local)\\ASM200", "NoSuchDatabase", "0")
+                + Connection("Missing", "DataSource", "(local)\\ASM200", "NoSuchDatabase", "0") + "</Connections>";
+            string result = FwSandbox.Run(dir, new Dictionary<string, string>
+            {
+                { "connection.xml", xml }, { "ApLog.xml", FwSandbox.ApLogXml(0, 10, 5, Path.Combine(dir, "log")) },
+            }, ExecTransOnMissingDatabase);
+
+            Assert.Equal("InvalidOperationException|InvalidOperationException|False", result);
+        }
+
+        private static void ExecTransOnMissingDatabase()
+        {
+            bool called = false;
+            FwSandbox.Put(string.Join("|", Catch(() => DBConnection.ExecTransCommand(c => called = true)),
+                Catch(() => DBConnection.ExecTransCommand("Missing", c => called = true)), called));
         }
 
         private static string Connection(string name, string sourceTag, string source, string catalog, string access)

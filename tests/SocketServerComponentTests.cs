@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -102,6 +103,14 @@ namespace Tests
                 server.MaxClient = 3;
                 Assert.Equal(3, server.MaxClient);
             }
+        }
+
+        [Fact]
+        public void ListenIPAddressConverterShowsAnEmptyAddressAsEmptyText()
+        {
+            TypeConverter converter = TypeDescriptor.GetProperties(typeof(SocketServerComponent))["ListenIPAddress"].Converter;
+
+            Assert.Equal("", converter.ConvertToString(converter.ConvertFromString("")));
         }
 
         [Fact]

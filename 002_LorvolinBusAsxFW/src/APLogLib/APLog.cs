@@ -239,7 +239,15 @@ namespace Lorvolin.Bus.Asx.FW.APLogLib
                         _logStream.Close();
 
                         // 指定の個数を超えている場合、最古のファイルを削除
-                        DeleteOldLogFile();
+                        // A file that cannot be deleted yet stays; rotation and logging go on.
+                        try
+                        {
+                            DeleteOldLogFile();
+                        }
+                        catch (Exception e)
+                        {
+                            Trace.Write(e.ToString());
+                        }
 
                         // ログファイルの名称を変更
                         for (int i = 0; i < 2; i++)
@@ -289,8 +297,8 @@ namespace Lorvolin.Bus.Asx.FW.APLogLib
             // 指定したパス配下の該当ファイル名一覧を取得
             string[] files = Directory.GetFiles(_logPathName, filePath);
 
-            // 指定したファイル数より少ない場合は終了
-            if (_maxRecentLogCnt > files.Length)
+            // 指定したファイル数より少ない場合、又は削除するファイルがない場合は終了
+            if (_maxRecentLogCnt > files.Length || files.Length == 0)
             {
                 return;
             }

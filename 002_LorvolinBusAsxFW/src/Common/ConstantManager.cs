@@ -195,9 +195,9 @@ namespace Lorvolin.Bus.Asx.FW.Common
         /// </summary>
         public void Load()
         {
-            // Load builds a fresh table each time, but camera titles go into a field dictionary
-            // that is never cleared, so a second Load keeps the first titles for IDs already seen.
+            // Load builds a fresh table and camera title list each time.
             _constants = new Dictionary<string, string>();
+            _cameraTitleList.Clear();
 
             // xmlを読み込む
             _reader = new XmlDocument();
@@ -376,9 +376,11 @@ namespace Lorvolin.Bus.Asx.FW.Common
                             continue;
                         }
                         tmpCamID = data[0];
-                        // A non-numeric number throws, and the catch below then drops this line
-                        // and every line after it.
-                        tmpCamNum = int.Parse(data[1]);
+                        // A line whose number is not numeric, such as a header, is skipped too.
+                        if (int.TryParse(data[1], out tmpCamNum) == false)
+                        {
+                            continue;
+                        }
                         // Number 0 is stored as 1, so a later line with 1 for the same camera is
                         // ignored.
                         if (tmpCamNum == 0)

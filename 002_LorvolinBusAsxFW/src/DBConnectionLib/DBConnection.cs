@@ -156,12 +156,15 @@ namespace Lorvolin.Bus.Asx.FW.DBConnectionLib {
             DBConnection dbConnection = new DBConnection();
             try {
                 dbConnection.SqlConnection();
-                // A failed open skips the callback silently. Nothing is thrown.
+                // A failed open skips the callback and throws, so the caller never takes the work
+                // as done.
                 if (dbConnection.ErrorCode == 0) {
                     // 業務処理
                     callback(dbConnection);
                     // Commit
                     dbConnection.Commit();
+                } else {
+                    throw new InvalidOperationException("Open()でエラーが発生しました。" + dbConnection.ErrorCode.ToString());
                 }
             } catch (SqlException ex) {
                 // Rollback happens before logging, and the original exception is rethrown with
@@ -203,11 +206,15 @@ namespace Lorvolin.Bus.Asx.FW.DBConnectionLib {
             DBConnection dbConnection = new DBConnection();
             try {
                 dbConnection.SqlConnection(connectionName);
+                // A failed open skips the callback and throws, so the caller never takes the work
+                // as done.
                 if (dbConnection.ErrorCode == 0) {
                     // 業務処理
                     callback(dbConnection);
                     // Commit
                     dbConnection.Commit();
+                } else {
+                    throw new InvalidOperationException("Open()でエラーが発生しました。" + dbConnection.ErrorCode.ToString());
                 }
             } catch (SqlException ex) {
                 dbConnection.Rollback();

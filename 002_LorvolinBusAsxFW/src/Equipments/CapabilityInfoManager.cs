@@ -16,8 +16,8 @@ namespace Lorvolin.Bus.Asx.FW.Equipments {
 	public class CapabilityInfoManager {
 		#region Private変数
 		/// <summary>
-		/// Header key that JoinFile writes. The split order in SplitFile runs from the most
-		/// specific layout to the oldest.
+		/// Header key that JoinFile writes, and the first that SplitFile tries. The other layouts
+		/// follow from the most specific to the oldest.
 		/// </summary>
 		private const string _startKeyASM300V100 = "ASM300V100BACKUP";
 		private const string _startKeyASM200V140 = "ASM200V140BACKUP";
@@ -188,11 +188,8 @@ namespace Lorvolin.Bus.Asx.FW.Equipments {
 				APLog.Print( "FW",
 						APLog.LogLevel.Debug,
 						"CapabilityInfoManager.JoinFile() ★ex=" + ex.ToString() );
-				// On failure only the temporary file is removed, and the exception is rethrown to
-				// the caller.
-				if(tempBackupFile != null) {
-					File.Delete(tempBackupFile);
-				}
+				// On failure the streams are closed and only the temporary file is removed, and the
+				// exception is rethrown to the caller.
 				if( backupFS!=null ) {
 					backupFS.Close();
 				}
@@ -201,6 +198,9 @@ namespace Lorvolin.Bus.Asx.FW.Equipments {
 				}
 				if( mdbFile!=null ) {
 					mdbFile.Close();
+				}
+				if(tempBackupFile != null) {
+					File.Delete(tempBackupFile);
 				}
 				throw;
 			}
@@ -216,8 +216,11 @@ namespace Lorvolin.Bus.Asx.FW.Equipments {
 							APLog.LogLevel.Debug,
 							"CapabilityInfoManager.SplitFile()" );
 			// Each attempt returns null when its key does not match, so the next layout is tried.
-			// Null means no layout matched.
-			string ret		=	StartSplit( backupPath, _startKeyASM200V140, _headerSizeASM200V140);
+			// Null means no layout matched. The layout JoinFile writes is tried first.
+			string ret		=	StartSplit( backupPath, _startKeyASM300V100, _headerSizeASM300V100);
+			if( string.IsNullOrEmpty(ret) ) {
+				ret			=	StartSplit( backupPath, _startKeyASM200V140, _headerSizeASM200V140);
+			}
 			if( string.IsNullOrEmpty(ret) ) {
 				ret			=	StartSplit( backupPath, _startKeyASM200, _headerSizeASM200);
 				if( string.IsNullOrEmpty(ret) ) {

@@ -101,6 +101,8 @@ namespace Lorvolin.Bus.Asx.FW.RegistryLib
         {
             _reader = new XmlDocument();
             _reader.Load(_fileName);
+            // A reload replaces the keys read before.
+            _keys.Clear();
 
             // Nodes are read from a clone, so _reader keeps the document as it was loaded.
             XmlDocument document = (XmlDocument)_reader.Clone();
@@ -117,8 +119,7 @@ namespace Lorvolin.Bus.Asx.FW.RegistryLib
                 // attribute.
                 key.Load(keyElement,true);
 
-                // Add throws on a duplicate name attribute. Calling Load a second time also
-                // throws, because _keys is never cleared and every name is already present.
+                // Add throws on a duplicate name attribute.
                 _keys.Add(name, key);
             }
         }

@@ -133,9 +133,15 @@ namespace Lorvolin.Bus.Asx.FW.RegistryLib
             }
             else
             {
-                DataSetting(elemKey, regKey, getRegistryFlag);
-                // Closed only after DataSetting has read every value through it.
-                regKey.Close();
+                // Closed only after DataSetting has read every value through it, or failed.
+                try
+                {
+                    DataSetting(elemKey, regKey, getRegistryFlag);
+                }
+                finally
+                {
+                    regKey.Close();
+                }
             }
         }
 

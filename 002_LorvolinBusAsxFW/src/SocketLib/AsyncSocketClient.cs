@@ -183,15 +183,15 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 			//AsyncTcpListenerにソケットが切断されたことを通知
 			SocketClosing(this, new EventArgs());
 
-			// Only while a receive is running. CancelAsync comes first so the exception the
-			// blocked Read throws when the socket closes is dropped rather than recorded as an
-			// error.
+			// Cancelled only while a receive is running, and before the socket is closed, so the
+			// exception the blocked Read throws when the socket closes is dropped rather than
+			// recorded as an error.
 			if (_receiveWorker.IsBusy)
 			{
 				// 受信状態をキャンセル
 				_receiveWorker.CancelAsync();
-				_client.Close();		//	受信中の場合はここでソケット受信ブロックを解除する
 			}
+			_client.Close();		//	受信中の場合はここでソケット受信ブロックを解除する
 		}
 		#endregion
 
@@ -293,15 +293,15 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 
                                     try
                                     {
-                                        Array.Resize<byte>(ref tempData, tempData.Length + available );
+                                        Array.Resize<byte>(ref tempData, NumberBytesRead + available );
 									}
 									catch (Exception ex)
 									{
                                         throw new ReceiveBufferAllocateFailedException(NumberBytesRead + available, "受信データ格納領域の確保に失敗しました。", ex);
 									}
 
-									stream.Read(tempData, NumberBytesRead, available );
-                                    NumberBytesRead += available ;
+									// Read may return fewer bytes than asked; only those are counted.
+                                    NumberBytesRead += stream.Read(tempData, NumberBytesRead, available );
 
 									available = _client.Available;
                                     if (_maxReceiveBytes > 0 && (NumberBytesRead + available) > _maxReceiveBytes)
@@ -310,6 +310,7 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
                                     }
 								}
 								// 受信差分を取り込んだ受信データをクラスに保存
+								Array.Resize<byte>(ref tempData, NumberBytesRead);
 								_receiveData = tempData;
 							}
 						}

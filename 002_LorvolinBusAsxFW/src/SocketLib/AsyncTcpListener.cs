@@ -187,6 +187,8 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
             {
                 if (_isOpen == false)
                 {
+                    // An error from an earlier run is cleared, so it is not taken for a new one.
+                    _listenError = null;
                     // The worker is started before _isOpen is set, but DoWork checks _isOpen under
                     // the same lock, so it waits and sees true.
                     _listenWorker.RunWorkerAsync();
@@ -320,12 +322,13 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
             }
 
             bool isStarted = false;
-            while (!isStarted && !(e.Cancel))
+            // CancelAsync from Stop ends the retries below.
+            while (!isStarted && !_listenWorker.CancellationPending)
             {
 
                 try
                 {
-                    if (e.Cancel)
+                    if (_listenWorker.CancellationPending)
                     {
                         return;
                     }

@@ -83,12 +83,12 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
         /// <returns>指定されたタイプに変換される変換済みの値。</returns>
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
         {
-            // value is compared as an object reference, so only the IPAddress.None instance itself
-            // is shown as empty text.
+            // value is compared as an object reference, so only null (from empty text) and the
+            // IPAddress.None instance itself are shown as empty text.
             if (destinationType == typeof(string))
             {
                 // 変換対象が文字列型
-                return (value == IPAddress.None) ? "" : value.ToString();
+                return (value == null || value == IPAddress.None) ? "" : value.ToString();
             }
             // 文字列型の変換以外は、基本クラスの動作に依存する
             return base.ConvertTo(context, culture, value, destinationType);
