@@ -19,8 +19,8 @@ namespace Tests
         public static readonly byte[] Icon = { 1, 2, 3, 0, 4 };
         public static readonly DateTime Inserted = new DateTime(2019, 4, 1, 9, 30, 15);
 
-        /// <summary>The server backup: its name line, then an SQLite database with the old tables.</summary>
-        public static byte[] ServerBackup(string name, int maps)
+        /// <summary>The server backup: its name line, then an SQLite database with the old tables, changed by sql.</summary>
+        public static byte[] ServerBackup(string name, int maps, string sql = null)
         {
             string db = Path.Combine(FwSandbox.NewFolder(), "old.db");
             using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + db + ";Version=3;"))
@@ -38,15 +38,19 @@ namespace Tests
                 Exec(conn, "INSERT INTO T_MCAMERA_ARRANGE VALUES (2, 1, 102, 0, 30, 40, @1, @1, NULL)", Inserted.ToString("yyyy-MM-dd HH:mm:ss.fff"));
                 Exec(conn, "INSERT INTO T_MVERSION VALUES (@1, @2, 0, 0, 0, 0)", name.Split('-')[0], name.Split('-')[1]);
                 Exec(conn, "INSERT INTO T_MENABLE_COMMAND_INFO VALUES (1, 'audio')");
+                if (sql != null)
+                {
+                    Exec(conn, sql);
+                }
             }
             SQLiteConnection.ClearAllPools();
             return Encoding.ASCII.GetBytes(name + "\n").Concat(File.ReadAllBytes(db)).ToArray();
         }
 
         /// <summary>Writes Setupdata_test.bak in a new folder and returns its path.</summary>
-        public static string Setupdata(string name, string sqlServerVersion = "00011000000210000060", int maps = 2)
+        public static string Setupdata(string name, string sqlServerVersion = "00011000000210000060", int maps = 2, string sql = null)
         {
-            byte[] server = ServerBackup(name, maps);
+            byte[] server = ServerBackup(name, maps, sql);
             string header = "ASM200V140BACKUP" + "00001000040000000000" + server.Length.ToString("0000000000") + sqlServerVersion;
             string path = Path.Combine(FwSandbox.NewFolder(), "Setupdata_test.bak");
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes(header).Concat(server).Concat(Encoding.ASCII.GetBytes(CapabilityXml)).ToArray());

@@ -40,6 +40,7 @@ namespace Tests
         {
             SqlMaintenance sqlm = new SqlMaintenance();
             sqlm.CreateSPASDBconv();
+            Assert.Equal(0, sqlm.Result);
             sqlm.FilePath = WriteServerBackup(name, maps);
             sqlm.DataFilePath = @"C:\Data";
             sqlm.ImportConvDBData();
@@ -106,28 +107,45 @@ namespace Tests
         }
 
         /// <summary>
-        /// As Program.Main: creates the procedures, then the form. Puts the paths in the form,
-        /// presses Execute, answers its message boxes with OK and returns the status once both
-        /// workers are done.
+        /// As Program.Main: creates the procedures, then the form, and runs it once.
         /// </summary>
         private static string Execute(string source, string target)
         {
             new SqlMaintenance().CreateSPASDBconv();
             using (DBToolForm form = new DBToolForm(11))
-            using (Timer answer = new Timer { Interval = 200 })
             {
                 form.Show();
+                string state = Run(form, source, target, false);
+                Assert.True(Field<Button>(form, "btnExecute").Enabled);
+                return state;
+            }
+        }
+
+        /// <summary>
+        /// Puts the paths in the form, presses Execute, asks to close the window when close is set,
+        /// answers its message boxes with OK or Yes and returns the status ("closed" once the
+        /// window is gone) when both workers are done.
+        /// </summary>
+        private static string Run(DBToolForm form, string source, string target, bool close)
+        {
+            using (Timer answer = new Timer { Interval = 100 })
+            {
                 Field<TextBox>(form, "txtBefore").Text = source;
                 Field<TextBox>(form, "txtAfter").Text = target;
                 answer.Tick += delegate
                 {
                     foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
                     {
-                        box.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+                        box.Controls.OfType<Button>().First(b => b.Text == "OK" || b.Text == "Yes").PerformClick();
                     }
                 };
                 answer.Start();
                 Field<Button>(form, "btnExecute").PerformClick();
+                if (close)
+                {
+                    Assert.True(Field<System.ComponentModel.BackgroundWorker>(form, "_loadBGWorker").IsBusy);
+                    form.Close();
+                }
                 DateTime end = DateTime.Now.AddSeconds(90);
                 while (Field<System.ComponentModel.BackgroundWorker>(form, "_loadBGWorker").IsBusy
                     || Field<System.ComponentModel.BackgroundWorker>(form, "_setBGWorker").IsBusy)
@@ -136,8 +154,7 @@ namespace Tests
                     Application.DoEvents();
                     System.Threading.Thread.Sleep(20);
                 }
-                Assert.True(Field<Button>(form, "btnExecute").Enabled);
-                return Field<Label>(form, "lblState").Text;
+                return form.IsDisposed ? "closed" : Field<Label>(form, "lblState").Text;
             }
         }
 
@@ -208,6 +225,49 @@ namespace Tests
             Assert.Equal(Resource("Err14"), Execute(Backups.Setupdata("100-511"), target));
             Assert.Equal(Resource("Err16"), Execute(Backups.Setupdata("200-511", "00012000000210000060"), target));
             Assert.False(File.Exists(target));
+        }
+    
+        [Fact]
+        public void ExecuteWritesNoTargetWhenNoneIsChosenOrATableCopyFails()
+        {
+            // With no target the run stops at the write check, before anything is converted.
+            Assert.Equal("", Execute(Backups.Setupdata("200-511"), ""));
+
+            string target = Path.Combine(FwSandbox.NewFolder(), "Convertdata_test.bak");
+            string nullDate = Backups.Setupdata("200-511", sql: "UPDATE T_MMAP SET UPD_DATETIME = NULL WHERE MAP_SEQ = 2");
+            Assert.Equal(Resource("Err17"), Execute(nullDate, target));
+            Assert.False(File.Exists(target));
+        }
+
+        [Fact]
+        public void ClosingTheWindowWhileLoadingClosesItWithoutSaving()
+        {
+            new SqlMaintenance().CreateSPASDBconv();
+            string target = Path.Combine(FwSandbox.NewFolder(), "Convertdata_test.bak");
+            string slow = Backups.Setupdata("200-511");
+            using (FileStream file = new FileStream(slow, FileMode.Open))
+            {
+                // A long tail keeps the load busy while the close is asked for and answered.
+                file.SetLength(file.Length + (64 << 20));
+            }
+            // A new window ends the cancelled load with code 0; one whose last run failed keeps
+            // that run's code.
+            foreach (bool failedBefore in new[] { false, true })
+            {
+                using (DBToolForm form = new DBToolForm(11))
+                {
+                    bool saved = false;
+                    Field<System.ComponentModel.BackgroundWorker>(form, "_setBGWorker").DoWork += delegate { saved = true; };
+                    form.Show();
+                    if (failedBefore)
+                    {
+                        Assert.Equal(Resource("Err15"), Run(form, Backups.Setupdata("200-512"), target, false));
+                    }
+                    Assert.Equal("closed", Run(form, slow, target, true));
+                    Assert.False(saved);
+                }
+            }
+            File.Delete(slow);
         }
     }
 }

@@ -127,6 +127,14 @@ namespace DBTool
         /// </summary>
         private void loadBGWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A close requested during loading completes here, after the worker stops, whatever
+            // code the load ended with.
+            if (_execCancel)
+            {
+                Close();
+                return;
+            }
+
             // Any nonzero code stops here and re-enables Execute. Only code 0 chains into the save
             // worker.
             if (0 != _result)
@@ -138,12 +146,6 @@ namespace DBTool
             }
             else
             {
-                // A close requested during loading completes here, after the worker stops.
-                if (_execCancel)
-                {
-                    Close();
-                }
-
                 //エラーなし
                 lblState.Text = Properties.Resources.Msg5;
                 // Saving reads the SQL Server data the load phase just prepared, so it must start
@@ -372,20 +374,23 @@ namespace DBTool
 
             try
             {
-                // Probes write access to the temporary output path. An existing file is opened for
-                // writing. Otherwise a file is created and deleted at once.
-                if (File.Exists(_saveFileTmpPath))
+                // Probes write access to the temporary output path and to the target. An existing
+                // file is opened for writing. Otherwise a file is created and deleted at once.
+                foreach (string probePath in new string[] { _saveFileTmpPath, _saveFilePath })
                 {
-                    FileStream aFile = new FileStream(_saveFileTmpPath, FileMode.Open,
-                                    System.IO.FileAccess.Write);
-                    aFile.Close();
-                }
-                else
-                {
-                    FileStream aFile = new FileStream(_saveFileTmpPath, FileMode.CreateNew,
-                                    System.IO.FileAccess.Write);
-                    aFile.Close();
-                    File.Delete(_saveFileTmpPath);
+                    if (File.Exists(probePath))
+                    {
+                        FileStream aFile = new FileStream(probePath, FileMode.Open,
+                                        System.IO.FileAccess.Write);
+                        aFile.Close();
+                    }
+                    else
+                    {
+                        FileStream aFile = new FileStream(probePath, FileMode.CreateNew,
+                                        System.IO.FileAccess.Write);
+                        aFile.Close();
+                        File.Delete(probePath);
+                    }
                 }
             }
             catch (System.Exception ex)
@@ -482,7 +487,7 @@ namespace DBTool
 
                     int b = 0;
                     // The copy is byte-by-byte so that cancel is checked after each byte. On
-                    // cancel, the finally block disposes the temp stream and deletes the copy.
+                    // cancel, the finally block closes both streams and deletes the copy.
                     while ((b = inputFilePath.ReadByte()) != -1)
                     {
                         tempFilePath.WriteByte((byte)b);
@@ -632,6 +637,12 @@ namespace DBTool
             {
                 // CmdShellを元に戻す
                 _sqlMaintenance.ChangeCmdShell(CMDSHELL_OFF);
+
+                // 読込元ファイルを閉じる
+                if (inputFilePath != null)
+                {
+                    inputFilePath.Dispose();
+                }
 
                 // Tempファイルの削除
                 if (tempFilePath != null)
@@ -840,18 +851,24 @@ namespace DBTool
                 foreach (string table in tables)
                 {
                     // These two tables have image columns, so they are copied with typed
-                    // parameters instead of generated SQL text.
+                    // parameters instead of generated SQL text. A table that fails to copy fails
+                    // the save.
+                    bool copied;
                     if (table.Equals("T_MMAP"))
                     { 
-                        CopyMapData();
+                        copied = CopyMapData();
                     }
                     else if (table.Equals("T_MCAMERA_ARRANGE"))
                     {
-                        CopyCameraArrangeData();
+                        copied = CopyCameraArrangeData();
                     }
                     else
                     { 
-                        CopyData(table, listItem[table]);
+                        copied = CopyData(table, listItem[table]);
+                    }
+                    if (!copied)
+                    {
+                        throw new DataException("Copy failed: " + table);
                     }
                     // Copying reports from 15 toward 85. For example, with 10 tables and cnt = 3,
                     // this reports 15 + 210 / 10 = 36.
@@ -916,9 +933,13 @@ namespace DBTool
             }
             finally
             {
-                // On every exit path, the SQL Server connection is closed and the conversion
-                // database is dropped.
-                _SQLSvrConn.Close();
+                // On every exit path, both connections are closed and the conversion database is
+                // dropped. A transaction still open is rolled back, so the temporary file is freed.
+                if (_SQLiteConn != null)
+                {
+                    _SQLiteConn.Dispose();
+                }
+                _SQLSvrConn?.Close();
 
                 SqlApplyOldDatabaseSetting sods = new SqlApplyOldDatabaseSetting();
                 sods.DropConvDatabase();
@@ -978,9 +999,10 @@ namespace DBTool
             }
             catch (Exception ex)
             {
-                // Errors are shown but not rethrown, so SaveDoWork continues with whatever schema
-                // was created.
+                // Errors are shown and rethrown, so the save stops instead of going on with an
+                // incomplete schema.
                 MessageBox.Show(ex.ToString());
+                throw;
             }
             finally
             {
@@ -1002,9 +1024,9 @@ namespace DBTool
         private void SQLServerConnectionOpen()
         {
             _SQLSvrConn = new SqlConnection();
-            // Connects with SQL Server authentication to the ASDB_conv catalog on the local ASM200
-            // instance.
-            _SQLSvrConn.ConnectionString = "Data Source=(local)\\ASM200;Initial Catalog=ASDB_conv;Integrated Security=false;User ID=sa;Password=<password>;";
+            // Connects to the ASDB_conv catalog on the local ASM200 instance with the "Conv"
+            // connection of connection.xml.
+            _SQLSvrConn.ConnectionString = SecureStringConverter.Decode(DBConnection.GetConnectionString("Conv"));
             _SQLSvrConn.Open();
 
         }

@@ -1030,7 +1030,9 @@ namespace DBTool
 						DBConnection.GetApLogString(cmd));
 
 					SqlDataReader sdr = cmd.ExecuteReader();
-
+					// Closing the reader runs the rest of the script, so its errors surface here.
+					sdr.Close();
+					this.Result = Const.DB_RESULT_SUCCESS;
 				}
 				catch(SqlException sqlEx)
 				{
