@@ -16,8 +16,8 @@ namespace Lorvolin.Bus.Asx.FW.Equipments {
 	public class CapabilityInfoManager {
 		#region Private変数
 		/// <summary>
-		/// Header key that JoinFile writes, and the first that SplitFile tries. The other layouts
-		/// follow from the most specific to the oldest.
+		/// Header key that JoinFile writes. The split order in SplitFile runs from the most
+		/// specific layout to the oldest, and then to this one.
 		/// </summary>
 		private const string _startKeyASM300V100 = "ASM300V100BACKUP";
 		private const string _startKeyASM200V140 = "ASM200V140BACKUP";
@@ -216,17 +216,18 @@ namespace Lorvolin.Bus.Asx.FW.Equipments {
 							APLog.LogLevel.Debug,
 							"CapabilityInfoManager.SplitFile()" );
 			// Each attempt returns null when its key does not match, so the next layout is tried.
-			// Null means no layout matched. The layout JoinFile writes is tried first.
-			string ret		=	StartSplit( backupPath, _startKeyASM300V100, _headerSizeASM300V100);
-			if( string.IsNullOrEmpty(ret) ) {
-				ret			=	StartSplit( backupPath, _startKeyASM200V140, _headerSizeASM200V140);
-			}
+			// Null means no layout matched. The V140 attempt comes first, so the SQL Server
+			// versions are read for every file.
+			string ret		=	StartSplit( backupPath, _startKeyASM200V140, _headerSizeASM200V140);
 			if( string.IsNullOrEmpty(ret) ) {
 				ret			=	StartSplit( backupPath, _startKeyASM200, _headerSizeASM200);
 				if( string.IsNullOrEmpty(ret) ) {
 					ret		=	StartSplit( backupPath, _startKeyASM100, _headerSizeASM100);
 					if( string.IsNullOrEmpty(ret) ) {
 						ret	=	StartSplit( backupPath, _startKeyASM200V110B, _headerSizeASM200V110B);
+						if( string.IsNullOrEmpty(ret) ) {
+							ret	=	StartSplit( backupPath, _startKeyASM300V100, _headerSizeASM300V100);
+						}
 					}
 				}
 			}
