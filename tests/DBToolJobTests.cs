@@ -226,7 +226,7 @@ namespace Tests
             Assert.Equal(Resource("Err16"), Execute(Backups.Setupdata("200-511", "00012000000210000060"), target));
             Assert.False(File.Exists(target));
         }
-    
+
         [Fact]
         public void ExecuteWritesNoTargetWhenNoneIsChosenOrATableCopyFails()
         {
