@@ -3,8 +3,8 @@
 # Needs a display: run it from a desktop session or as `xvfb-run -a ./dbtool.sh`.
 set -eu
 cd "$(dirname "$0")"
-[ -f 001_DBTool/bin/Debug/net48/DBTool.exe ] || dotnet build DBTool.sln -v quiet -nologo
+[ -f DBTool/bin/Debug/net48/DBTool.exe ] || dotnet build DBTool.sln -v quiet -nologo
 bash stubs/SqlServer/start.sh
-cd 001_DBTool/bin/Debug/net48
+cd DBTool/bin/Debug/net48
 export MONO_IOMAP=all TEMP=${TEMP:-${TMPDIR:-/tmp}}
 exec mono DBTool.exe "$@"
