@@ -158,7 +158,7 @@ namespace Lorvolin.Bus.Asx.FW.APLogLib
                         _eachFileSize = ApLogManager.Instance.GetAsInt("ApLogSize");
                         // ログファイル数
                         _maxRecentLogCnt = ApLogManager.Instance.GetAsInt("ApLogFileNumber");
-                        const string FILE_NMAE_FORM = "{0}\\{1}.{2}";
+                        const string FILE_NAME_FORM = "{0}\\{1}.{2}";
 
                         // ログ保存先パスを環境変数展開して取得
                         try
@@ -192,7 +192,7 @@ namespace Lorvolin.Bus.Asx.FW.APLogLib
                         _logFileExt = "log";
 
                         // フルパスファイル名
-                        _logPathFileName = string.Format(FILE_NMAE_FORM, _logPathName, _logFileName, _logFileExt);
+                        _logPathFileName = string.Format(FILE_NAME_FORM, _logPathName, _logFileName, _logFileExt);
 
                         // リネーム用ファイル名書式
                         _logRenameFileForm = string.Format("{0}\\{1}_{2}.{3}", _logPathName, _logFileName, "{0}", _logFileExt);

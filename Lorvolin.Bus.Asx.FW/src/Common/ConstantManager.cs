@@ -100,7 +100,7 @@ namespace Lorvolin.Bus.Asx.FW.Common
         /// <summary>
         /// The title CSV sits in the same aplxml folder as constants.xml.
         /// </summary>
-        private static string _CameraTitlefileName = GetCameraTitlePath() + @"\CameraTitle.csv";
+        private static string _cameraTitleFileName = GetCameraTitlePath() + @"\CameraTitle.csv";
         private Dictionary<string, Dictionary<int, CameraTitleInfo>> _cameraTitleList = new Dictionary<string, Dictionary<int, CameraTitleInfo>>();
 
         private const string MaxSequenceKey = "MaxSequence";
@@ -216,16 +216,16 @@ namespace Lorvolin.Bus.Asx.FW.Common
             }
 
             int PlayerNum = 100;
-            int MaxIndependenceDecoder = 64;
+            int MaxIndependenceEncoder = 64;
             int MaxIndependenceCamera = 256;
-            int MaxIndependenceDecoderDefalut = 10;
+            int MaxIndependenceDecoderDefault = 10;
             int MaxIndependenceNetworkMic = 256;
-            int MaxCameraGroupDefalut = 2000;
-            int MaxFaceServerDefalut = 10;
-            int MaxAlarmLinkageDefalut = 512;
-            int MaxExDeviceLinkageDefalut = 65535;
-            int MaxCategoryDefalut = 10;
-            int MaxPOSDefalt = 1;
+            int MaxCameraGroupDefault = 2000;
+            int MaxFaceServerDefault = 10;
+            int MaxAlarmLinkageDefault = 512;
+            int MaxExDeviceLinkageDefault = 65535;
+            int MaxCategoryDefault = 10;
+            int MaxPOSDefault = 1;
 
             // MaxRecorder is always forced to 100, whatever the XML says.
             string sPlayerNum = PlayerNum.ToString();
@@ -239,9 +239,7 @@ namespace Lorvolin.Bus.Asx.FW.Common
             }
 
             string sMaxIndependenceEncoder;
-            // MaxIndependenceEncoder takes the value of the local MaxIndependenceDecoder (64), not
-            // the decoder default of 10.
-            sMaxIndependenceEncoder = MaxIndependenceDecoder.ToString();
+            sMaxIndependenceEncoder = MaxIndependenceEncoder.ToString();
             if (_constants.ContainsKey("MaxIndependenceEncoder"))
             {
                 _constants["MaxIndependenceEncoder"] = sMaxIndependenceEncoder;
@@ -274,7 +272,7 @@ namespace Lorvolin.Bus.Asx.FW.Common
             }
 
             string sMaxIndependenceDecoder;
-            sMaxIndependenceDecoder = MaxIndependenceDecoderDefalut.ToString();
+            sMaxIndependenceDecoder = MaxIndependenceDecoderDefault.ToString();
             // MaxIndependenceDecoder keeps the XML value only if it parses and lies in 1 to 100;
             // otherwise it becomes 10, for example "0", "101" or "abc" all give "10".
             if (_constants.ContainsKey("MaxIndependenceDecoder"))
@@ -299,7 +297,7 @@ namespace Lorvolin.Bus.Asx.FW.Common
 
             // グループ検索用パラメータ
             string sMaxCameraGroupD;
-            sMaxCameraGroupD = MaxCameraGroupDefalut.ToString();
+            sMaxCameraGroupD = MaxCameraGroupDefault.ToString();
             string groupSearchValue;
             // TryGetValue leaves groupSearchValue null when the key is absent, so the override
             // below only runs for an exact "1".
@@ -313,7 +311,7 @@ namespace Lorvolin.Bus.Asx.FW.Common
 
             //ASM200のみ制限しているパラメータ
             string sMaxFaceServer;
-            sMaxFaceServer = MaxFaceServerDefalut.ToString();
+            sMaxFaceServer = MaxFaceServerDefault.ToString();
             // These limits only get a default when absent; a value from the XML is kept without
             // range checks.
             if(!_constants.ContainsKey("MaxFaceServer"))
@@ -322,28 +320,28 @@ namespace Lorvolin.Bus.Asx.FW.Common
             }
 
             string sMaxAlarmLinkage;
-            sMaxAlarmLinkage = MaxAlarmLinkageDefalut.ToString();
+            sMaxAlarmLinkage = MaxAlarmLinkageDefault.ToString();
             if(!_constants.ContainsKey("MaxAlarmLinkage"))
             {
                 _constants.Add("MaxAlarmLinkage", sMaxAlarmLinkage);
             }
 
             string sMaxExDeviceLinkage;
-            sMaxExDeviceLinkage = MaxExDeviceLinkageDefalut.ToString();
+            sMaxExDeviceLinkage = MaxExDeviceLinkageDefault.ToString();
             if(!_constants.ContainsKey("MaxExDeviceLinkage"))
             {
                 _constants.Add("MaxExDeviceLinkage", sMaxExDeviceLinkage);
             }
 
             string sMaxCategory;
-            sMaxCategory = MaxCategoryDefalut.ToString();
+            sMaxCategory = MaxCategoryDefault.ToString();
             if(!_constants.ContainsKey("MaxCategory"))
             {
                 _constants.Add("MaxCategory", sMaxCategory);
             }
 
             string sMaxPOS;
-            sMaxPOS = MaxPOSDefalt.ToString();
+            sMaxPOS = MaxPOSDefault.ToString();
             if (_constants.ContainsKey("MaxPOS"))
             {
                 // MaxPOS is always forced to 1.
@@ -362,7 +360,7 @@ namespace Lorvolin.Bus.Asx.FW.Common
             string line = "";
             try
             {
-                using (StreamReader sr = new StreamReader(_CameraTitlefileName))
+                using (StreamReader sr = new StreamReader(_cameraTitleFileName))
                 {
                     while (sr.EndOfStream == false)
                     {

@@ -378,7 +378,7 @@ namespace Lorvolin.Bus.Asx.FW.DBConnectionLib {
 
                 if (name == connectionName) {
                     // The first matching name wins. Later duplicates are ignored.
-                    SerializaConnectionDictionary(elem);
+                    SerializeConnectionDictionary(elem);
                     break;
                 }
             }
@@ -390,7 +390,7 @@ namespace Lorvolin.Bus.Asx.FW.DBConnectionLib {
             }            
         }
 
-        private void SerializaConnectionDictionary(System.Xml.XmlElement elemKey) {
+        private void SerializeConnectionDictionary(System.Xml.XmlElement elemKey) {
             System.Xml.XmlNodeList ndlist = elemKey.GetElementsByTagName("DataSource");
 
             // ASX200のとき
@@ -404,7 +404,7 @@ namespace Lorvolin.Bus.Asx.FW.DBConnectionLib {
                                                     };
 
                 for (int i = 0; i < dictHeader.Length; i++) {
-                    System.Xml.XmlNodeList keyList = elemKey.GetElementsByTagName(dictHeader[i].ToString());                   
+                    System.Xml.XmlNodeList keyList = elemKey.GetElementsByTagName(dictHeader[i]);                   
                     // A missing child element gives null here, and the next line throws
                     // NullReferenceException.
                     System.Xml.XmlElement elem = (System.Xml.XmlElement)keyList.Item(0);
@@ -426,7 +426,7 @@ namespace Lorvolin.Bus.Asx.FW.DBConnectionLib {
                                                         "Password" 
                                                     };
                 for (int i = 0; i < dictHeader.Length; i++) {
-                    System.Xml.XmlNodeList keyList = elemKey.GetElementsByTagName(dictHeader[i].ToString());
+                    System.Xml.XmlNodeList keyList = elemKey.GetElementsByTagName(dictHeader[i]);
                     System.Xml.XmlElement elem = (System.Xml.XmlElement)keyList.Item(0);
 
                     string key = dictHeader[i];
@@ -445,14 +445,14 @@ namespace Lorvolin.Bus.Asx.FW.DBConnectionLib {
                 string dataSource;
 
                 bool isAsx200 = _connectionDictionary.TryGetValue("DataSource",out dataSource);
-                string initialCatalog = _connectionDictionary["InitialCatalog"].ToString();
-                string winAuth = _connectionDictionary["Access"].ToString();
+                string initialCatalog = _connectionDictionary["InitialCatalog"];
+                string winAuth = _connectionDictionary["Access"];
                 string server;
                 bool isAsx300 = _connectionDictionary.TryGetValue("Server", out server);
 
                 // Both credentials are decrypted even when Windows authentication is used.
-                string userID = TdesConverter.Decode(USER_KEY, _connectionDictionary["UserID"].ToString());
-                string password = TdesConverter.Decode(USER_KEY, _connectionDictionary["Password"].ToString());
+                string userID = TdesConverter.Decode(USER_KEY, _connectionDictionary["UserID"]);
+                string password = TdesConverter.Decode(USER_KEY, _connectionDictionary["Password"]);
                 
                 // Only "1" selects SSPI. Any other value uses SQL authentication.
                 if (winAuth == "1") {

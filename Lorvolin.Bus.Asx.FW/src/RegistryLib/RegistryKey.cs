@@ -246,7 +246,7 @@ namespace Lorvolin.Bus.Asx.FW.RegistryLib
                 string strCheckVal = strElement.GetAttribute("check");
                 if (strCheckVal.Length > 0)
                 {
-                    _checkValue.Add(name, strCheckVal.ToString());
+                    _checkValue.Add(name, strCheckVal);
                 }
             }
             XmlNodeList stNBin = elemKey.GetElementsByTagName("binary_value");

@@ -341,7 +341,7 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
                 }
                 catch (SocketException ex)
                 {
-                    if (ex.NativeErrorCode == 10049 && ex.SocketErrorCode == SocketError.AddressNotAvailable)
+                    if (ex.NativeErrorCode == (int)SocketError.AddressNotAvailable && ex.SocketErrorCode == SocketError.AddressNotAvailable)
                     {
                         // リトライ可能なのでループして待つ
                         Thread.Sleep(1000);

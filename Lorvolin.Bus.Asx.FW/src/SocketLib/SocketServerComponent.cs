@@ -30,7 +30,7 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 		/// <summary>
 		/// Socket毎の、一度に受信できる最大バイト数のデフォルトを表す定数。1MBytes
 		/// </summary>
-		private const int DEFAULT_MAX_RECIEVE_BYTES = 1048576;
+		private const int DEFAULT_MAX_RECEIVE_BYTES = 1048576;
 
         #region プロパティ
 
@@ -104,9 +104,9 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
 		}
 
 		/// <summary>
-		/// Socket毎の、一度に受信できる最大バイト数のデフォルトを指定する（デフォルトは、DEFAULT_MAX_RECIEVE_BYTES=1MBytes）。
+		/// Socket毎の、一度に受信できる最大バイト数のデフォルトを指定する（デフォルトは、DEFAULT_MAX_RECEIVE_BYTES=1MBytes）。
 		/// </summary>
-		[DefaultValue(DEFAULT_MAX_RECIEVE_BYTES)]
+		[DefaultValue(DEFAULT_MAX_RECEIVE_BYTES)]
 		[Description("Socket毎の、一度に受信できる最大バイト数のデフォルトを指定します（デフォルトは1M）。")]
 		public int DefaultMaxReceiveBytes
 		{
@@ -196,7 +196,7 @@ namespace Lorvolin.Bus.Asx.FW.SocketLib
         /// <summary>
         /// Socket毎の、一度に受信できる最大バイト数のデフォルトを格納するフィードです
         /// </summary>
-        private int _defaultMaxReceiveBytes = SocketServerComponent.DEFAULT_MAX_RECIEVE_BYTES;
+        private int _defaultMaxReceiveBytes = SocketServerComponent.DEFAULT_MAX_RECEIVE_BYTES;
 
         /// <summary>
 		/// 接続状態を格納するフィードです。
