@@ -84,13 +84,13 @@ namespace Tests
         }
 
         [Fact]
-        public void DelVertionInfoThenAddVertionInfoLeavesOneVersionRow()
+        public void DelVersionInfoThenAddVersionInfoLeavesOneVersionRow()
         {
             ImportConv("190-500", 1);
             DatabaseMaintenance dbTool = new DatabaseMaintenance();
 
-            dbTool.DelVertionInfo();
-            dbTool.AddVertionInfo("290", "50");
+            dbTool.DelVersionInfo();
+            dbTool.AddVersionInfo("290", "50");
 
             Assert.Equal(1, Scalar("Conv", "SELECT COUNT(*) FROM T_MVERSION"));
             Assert.Equal("290-50", Scalar("Conv", "SELECT EXE_DISTINCTION + '-' + DB_VERSION FROM T_MVERSION"));

@@ -34,7 +34,7 @@ namespace DBTool
             public string name;
             public string type;
             public int size;
-            public bool primaly;
+            public bool primary;
         };
 
         FileInfo info;
@@ -67,8 +67,8 @@ namespace DBTool
         /// </summary>
         private int _mVersion = 0;
 
-        private FileStream inputFilePath;
-        private FileStream tempFilePath;
+        private FileStream inputFileStream;
+        private FileStream tempFileStream;
         /// <summary>
         /// Set on the UI thread by FormClosing and polled by both workers between steps.
         /// </summary>
@@ -257,7 +257,7 @@ namespace DBTool
                     break;
 
                 //中止
-                case -9999:
+                case (int)MaintenanceRet.ExceptionError:
                     msg = Properties.Resources.Err18;
                     break;
 
@@ -304,7 +304,7 @@ namespace DBTool
         private void execLoadForceCancel()
         {
             // 一時ファイルを破棄する
-            tempFilePath.Dispose();
+            tempFileStream.Dispose();
             // 元ファイルを破棄する
             File.Delete(_sqlMaintenance.FilePath);
 
@@ -312,7 +312,7 @@ namespace DBTool
             if (_capabilityInfoTempXmlPath != null)
             {
                 // Deletes the capability file that SplitFile wrote, if SplitFile got that far.
-                Lorvolin.Bus.Asx.FW.Equipments.CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
+                CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
             }
         }
 
@@ -399,7 +399,7 @@ namespace DBTool
                     Properties.Resources.Err3,
                     Properties.Resources.Err4,
                     MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1,
-                    (MessageBoxOptions)0);
+                    0);
                 Execute_Cancel();
                 return;
             }
@@ -411,7 +411,7 @@ namespace DBTool
                 if (MessageBox.Show(Properties.Resources.Conf1,
                            Properties.Resources.Conf2,
                            MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2,
-                           (MessageBoxOptions)0) != DialogResult.OK)
+                           0) != DialogResult.OK)
                 {
                     Execute_Cancel();
                     return;
@@ -425,7 +425,7 @@ namespace DBTool
                     MessageBox.Show(
                         Properties.Resources.Err5,
                         Properties.Resources.Err4,
-                        MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, 0);
                     Execute_Cancel();
                     return;
                 }
@@ -435,7 +435,7 @@ namespace DBTool
                 if (MessageBox.Show(Properties.Resources.Conf3,
                            Properties.Resources.Conf2,
                            MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2,
-                           (MessageBoxOptions)0) != DialogResult.OK)
+                           0) != DialogResult.OK)
                 {
                     Execute_Cancel();
                     return;
@@ -449,7 +449,7 @@ namespace DBTool
                 MessageBox.Show(
                     Properties.Resources.Err6,
                     Properties.Resources.Err7,
-                    MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, (MessageBoxOptions)0);
+                    MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, 0);
                 Execute_Cancel();
                 return;
             }
@@ -482,19 +482,19 @@ namespace DBTool
                 // バックアップファイル⇒Temp
                 try
                 {
-                    inputFilePath = new FileStream(loadFilePath, FileMode.Open, FileAccess.Read);
-                    tempFilePath = new FileStream(_sqlMaintenance.FilePath, FileMode.Create, FileAccess.ReadWrite);
+                    inputFileStream = new FileStream(loadFilePath, FileMode.Open, FileAccess.Read);
+                    tempFileStream = new FileStream(_sqlMaintenance.FilePath, FileMode.Create, FileAccess.ReadWrite);
 
                     int b = 0;
                     // The copy is byte-by-byte so that cancel is checked after each byte. On
                     // cancel, the finally block closes both streams and deletes the copy.
-                    while ((b = inputFilePath.ReadByte()) != -1)
+                    while ((b = inputFileStream.ReadByte()) != -1)
                     {
-                        tempFilePath.WriteByte((byte)b);
+                        tempFileStream.WriteByte((byte)b);
                         if (_execCancel) { return; }
                     }
-                    inputFilePath.Close();
-                    tempFilePath.Close();
+                    inputFileStream.Close();
+                    tempFileStream.Close();
 
                     _loadBGWorker.ReportProgress(30);
 
@@ -502,14 +502,14 @@ namespace DBTool
                     {
                         // Dispose after Close has no further effect on the stream. What matters
                         // here is that the handle is released before File.Delete.
-                        tempFilePath.Dispose();
+                        tempFileStream.Dispose();
                         File.Delete(_sqlMaintenance.FilePath);
                         return;
                     }
 
                     // バックアップファイルの壊れをチェックする
                     _capabilityInfoTempXmlPath =
-                        Lorvolin.Bus.Asx.FW.Equipments.CapabilityInfoManager.Instance.
+                        CapabilityInfoManager.Instance.
                         SplitFile(_sqlMaintenance.FilePath);
 
                     _loadBGWorker.ReportProgress(40);
@@ -578,7 +578,7 @@ namespace DBTool
                 
                 // Code 8 adds the ImportConvDBData step. Codes 1 and 10 end the load. Any other
                 // code goes straight on to the version rows below.
-                if (_result.Equals(8))
+                if (_result == (int)MaintenanceRet.NotApply)
                 {
                     // 取り出したmdfデータで、SQLバックアップを行うため、プールをクリアしてデータ参照しているのにロックする
                     SqlConnection.ClearAllPools();
@@ -606,16 +606,16 @@ namespace DBTool
 
                 // 最後にバージョン情報を削除して登録する
                 DatabaseMaintenance dbTool = new DatabaseMaintenance();
-                dbTool.DelVertionInfo();
+                dbTool.DelVersionInfo();
                 // The version row written depends on the backup kind: "300" for kind "200", and
                 // "290" for the only other accepted kind, "190". Both use "50".
                 if (_sqlMaintenance.BackupExeDistinction == "200") 
                 {
-                    dbTool.AddVertionInfo("300", "50");
+                    dbTool.AddVersionInfo("300", "50");
                 }
                 else
                 {
-                    dbTool.AddVertionInfo("290", "50");
+                    dbTool.AddVersionInfo("290", "50");
                 }
 
                 // Overwrites the 8 or other codes from ApplyOldDatabase, so the completion handler
@@ -639,22 +639,22 @@ namespace DBTool
                 _sqlMaintenance.ChangeCmdShell(CMDSHELL_OFF);
 
                 // 読込元ファイルを閉じる
-                if (inputFilePath != null)
+                if (inputFileStream != null)
                 {
-                    inputFilePath.Dispose();
+                    inputFileStream.Dispose();
                 }
 
                 // Tempファイルの削除
-                if (tempFilePath != null)
+                if (tempFileStream != null)
                 {
-                    tempFilePath.Dispose();
+                    tempFileStream.Dispose();
                     File.Delete(_sqlMaintenance.FilePath);
                 }
 
                 // 中断の場合、SVのデータをすべて入れた一時キャパファイルを破棄する
                 if (_execCancel && _capabilityInfoTempXmlPath != null)
                 {
-                    Lorvolin.Bus.Asx.FW.Equipments.CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
+                    CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
                 }
             }
         }
@@ -763,7 +763,7 @@ namespace DBTool
             if ((filePath == null) || 
                 (Directory.Exists(filePath) == false))
             {
-                filePath = Lorvolin.Bus.Asx.FW.Common.ConstantManager.GetBackupPath();
+                filePath = ConstantManager.GetBackupPath();
             }
 
             return filePath;
@@ -792,12 +792,12 @@ namespace DBTool
                 List<String> tables;
                 GetAllTables(out tables);
 
-                Dictionary<string, List<DBToolForm.TableItem>> listItem = new Dictionary<string, List<DBToolForm.TableItem>>();
+                Dictionary<string, List<TableItem>> listItem = new Dictionary<string, List<TableItem>>();
 
                 int cnt = 0;
                 foreach (string table in tables)
                 {
-                    List<DBToolForm.TableItem> items;
+                    List<TableItem> items;
                     GetItems(table, out items);
                     for (int i = 0; i < items.Count; i++)
                     {
@@ -805,8 +805,8 @@ namespace DBTool
                         // loop stops there.
                         if (IsPrimaryKey(table, items[i].name))
                         {
-                            DBToolForm.TableItem x = items[i];
-                            x.primaly = true;
+                            TableItem x = items[i];
+                            x.primary = true;
                             items[i] = x;
                             break;
                         }
@@ -815,7 +815,7 @@ namespace DBTool
                     // Column discovery moves the bar from 5 toward 15. Count is at least 1 here
                     // because the loop only runs for a listed table. For example, with 20 tables
                     // and cnt = 10, this reports 5 + 100 / 20 = 10.
-                    _setBGWorker.ReportProgress( (5 + 10 * cnt / tables.Count() ));
+                    _setBGWorker.ReportProgress( (5 + 10 * cnt / tables.Count ));
                     cnt++;
                 }
                 _setBGWorker.ReportProgress(25);
@@ -826,7 +826,7 @@ namespace DBTool
                     // SVのデータを集めたキャパファイルが存在している場合
                     if (_capabilityInfoTempXmlPath != null)
                     {
-                        Lorvolin.Bus.Asx.FW.Equipments.CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
+                        CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
                     }
 
                     // On cancel, the transaction is committed and the connection closed before the
@@ -872,7 +872,7 @@ namespace DBTool
                     }
                     // Copying reports from 15 toward 85. For example, with 10 tables and cnt = 3,
                     // this reports 15 + 210 / 10 = 36.
-                    _setBGWorker.ReportProgress(15 +(70 * cnt / tables.Count())   );
+                    _setBGWorker.ReportProgress(15 +(70 * cnt / tables.Count)   );
                     cnt++;
 
                     if (_execCancel)
@@ -893,7 +893,7 @@ namespace DBTool
                     // SVのデータを集めたキャパファイルが存在している場合
                     if (_capabilityInfoTempXmlPath != null)
                     {
-                        Lorvolin.Bus.Asx.FW.Equipments.CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
+                        CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
                     }
 
                     File.Delete(sqliteFilePath);
@@ -910,12 +910,12 @@ namespace DBTool
                 {
                     // Merges the capability file into the finished SQLite file, then removes the
                     // temporary capability file.
-                    Lorvolin.Bus.Asx.FW.Equipments.CapabilityInfoManager.Instance.JoinFile(
+                    CapabilityInfoManager.Instance.JoinFile(
                         sqliteFilePath,
                         _capabilityInfoTempXmlPath);
                     _setBGWorker.ReportProgress(90);
 
-                    Lorvolin.Bus.Asx.FW.Equipments.CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
+                    CapabilityInfoManager.Instance.DeleteFile(_capabilityInfoTempXmlPath);
                 }
 
                 // The target is overwritten without another prompt. The user confirmed earlier in
@@ -967,8 +967,7 @@ namespace DBTool
                 }
 
                 // Version=3 selects the SQLite 3 file format.
-                string ConnectionString = "Data Source=" + asdbpath + ";Version=3;";
-                cn.ConnectionString = ConnectionString;
+                cn.ConnectionString = "Data Source=" + asdbpath + ";Version=3;";
 
                 //SQLiteに接続する
                 cn.Open();
@@ -1016,8 +1015,7 @@ namespace DBTool
             _SQLiteConn = new SQLiteConnection();
 
             //接続文字列を設定する
-            string ConnectionString = "Data Source=" + asdbpath + ";Version=3;";
-            _SQLiteConn.ConnectionString = ConnectionString;
+            _SQLiteConn.ConnectionString = "Data Source=" + asdbpath + ";Version=3;";
             _SQLiteConn.Open();
         }
 
@@ -1046,27 +1044,26 @@ namespace DBTool
             sdr.Close();
         }
 
-        private void GetItems(String table, out List<DBToolForm.TableItem> items)
+        private void GetItems(String table, out List<TableItem> items)
         {
             SqlCommand comm = _SQLSvrConn.CreateCommand();
-            string a = "select object_name(object_id),name,type_name(user_type_id),max_length from sys.columns c where object_id=object_id(@name)";
-            comm.CommandText = a;
+            comm.CommandText = "select object_name(object_id),name,type_name(user_type_id),max_length from sys.columns c where object_id=object_id(@name)";
             // The name is resolved in the dbo schema only. A table in another schema yields no
             // columns.
             comm.Parameters.AddWithValue("@name", "dbo." + table);
-            items = new List<DBToolForm.TableItem>();
+            items = new List<TableItem>();
 
             SqlDataReader sdr = comm.ExecuteReader();
             while (sdr.Read())
             {
-                DBToolForm.TableItem item = new DBToolForm.TableItem();
+                TableItem item = new TableItem();
 
                 item.name = sdr.GetString(1);
                 item.type = sdr.GetString(2);
                 // sys.columns.max_length is a smallint, so it is read as Int16. SQL Server reports
                 // -1 there for the (max) types.
                 item.size = sdr.GetSqlInt16(3).Value;
-                item.primaly = false;
+                item.primary = false;
                 items.Add(item);
 
             }
@@ -1077,7 +1074,7 @@ namespace DBTool
         private bool IsPrimaryKey(string table, string name)
         {
             SqlCommand comm = _SQLSvrConn.CreateCommand();
-            string a = "SELECT cols.name FROM sys.tables tbls\r\n" +
+            comm.CommandText = "SELECT cols.name FROM sys.tables tbls\r\n" +
                 "                INNER JOIN sys.key_constraints key_const ON tbls.object_id = key_const.parent_object_id\r\n" +
                 "                AND key_const.type = 'PK'\r\n" +
                 "                INNER JOIN sys.index_columns idx_cols ON key_const.parent_object_id = idx_cols.object_id\r\n" +
@@ -1085,7 +1082,6 @@ namespace DBTool
                 "                INNER JOIN sys.columns cols ON idx_cols.object_id = cols.object_id\r\n" +
                 "                AND idx_cols.column_id = cols.column_id\r\n" +
                 "\t            where tbls.name = @table";
-            comm.CommandText = a;
             comm.Parameters.AddWithValue("@table", table);
             SqlDataReader sdr = comm.ExecuteReader();
             string primarykey = "";
@@ -1232,7 +1228,7 @@ namespace DBTool
             return true;
         }
 
-        private bool CopyData(string table, List<DBToolForm.TableItem> items)
+        private bool CopyData(string table, List<TableItem> items)
         {
             //取込元テーブルのデータを取得する
             DataTable dt = new DataTable();
@@ -1241,8 +1237,7 @@ namespace DBTool
                 SqlCommand comm = _SQLSvrConn.CreateCommand();
                 // The table name is bracket-quoted with any ']' doubled, so names with spaces or
                 // brackets still form one identifier.
-                string a1 = "select * from [" + table.Replace("]", "]]") + "]";
-                comm.CommandText = a1;
+                comm.CommandText = "select * from [" + table.Replace("]", "]]") + "]";
                 SqlDataAdapter adapter = new SqlDataAdapter(comm);
                 adapter.Fill(dt);
 
@@ -1255,40 +1250,40 @@ namespace DBTool
 
             foreach (DataRow dr in dt.Rows)
             {
-                StringBuilder sb1 = new StringBuilder();
-                sb1.Append("INSERT INTO ");
-                sb1.Append(table);
+                StringBuilder sql = new StringBuilder();
+                sql.Append("INSERT INTO ");
+                sql.Append(table);
 
-                StringBuilder sb2 = new StringBuilder();
-                StringBuilder sb3 = new StringBuilder();
+                StringBuilder columns = new StringBuilder();
+                StringBuilder values = new StringBuilder();
 
                 foreach (DataColumn dc in dt.Columns)
                 {
                     //Unique制約追加対応
-                    DBToolForm.TableItem primaryKey = items.Find((x) => x.primaly == true);
-                    sb2.AppendFormat("{0},", dc.ColumnName);
+                    TableItem primaryKey = items.Find((x) => x.primary == true);
+                    columns.AppendFormat("{0},", dc.ColumnName);
 
                     if (dc.DataType == typeof(string))
                     {
                         // String values are quoted with embedded single quotes doubled. A database
                         // NULL turns into '' because DBNull prints as an empty string, so null
                         // text arrives as an empty string.
-                        sb3.AppendFormat("'{0}',", dr[dc.ColumnName].ToString().Replace("'", "''"));
+                        values.AppendFormat("'{0}',", dr[dc.ColumnName].ToString().Replace("'", "''"));
                     }
                     else if (dc.DataType == typeof(DateTime))
                     {
-                        DateTime dtt;
+                        DateTime dateValue;
                         // A NULL date becomes DateTime.MinValue. Every date is written in the
                         // sortable "s" pattern (yyyy-MM-ddTHH:mm:ss).
                         if (string.IsNullOrEmpty(dr[dc.ColumnName].ToString()))
                         {
-                            dtt = DateTime.MinValue;
+                            dateValue = DateTime.MinValue;
                         }
                         else
                         {
-                            dtt = DateTime.Parse(dr[dc.ColumnName].ToString());
+                            dateValue = DateTime.Parse(dr[dc.ColumnName].ToString());
                         }
-                        sb3.AppendFormat("'{0}',", dtt.ToString("s"));
+                        values.AppendFormat("'{0}',", dateValue.ToString("s"));
                     }
                     else
                     {
@@ -1296,9 +1291,9 @@ namespace DBTool
                         // Booleans become 1 or 0. A NULL fails TryParse, so it is written as 0.
                         if (dc.DataType == typeof(bool))
                         {
-                            bool ff;
-                            bool.TryParse(dr[dc.ColumnName].ToString(), out ff);
-                            if (ff)
+                            bool boolValue;
+                            bool.TryParse(dr[dc.ColumnName].ToString(), out boolValue);
+                            if (boolValue)
                             {
                                 value = "1";
                             }
@@ -1334,19 +1329,19 @@ namespace DBTool
 
                             }
                         }
-                        sb3.AppendFormat("{0},", value);
+                        values.AppendFormat("{0},", value);
                     }
                 }
                 // Drops the trailing comma left by the column loop. This assumes the result set
                 // has at least one column.
-                sb2.Remove(sb2.Length - 1, 1);
-                sb3.Remove(sb3.Length - 1, 1);
+                columns.Remove(columns.Length - 1, 1);
+                values.Remove(values.Length - 1, 1);
 
-                sb1.AppendFormat(" ({0}) VALUES ({1})", sb2.ToString(), sb3.ToString());
+                sql.AppendFormat(" ({0}) VALUES ({1})", columns.ToString(), values.ToString());
                 try
                 {
-                    DbCommand comm = (DbCommand)_SQLiteConn.CreateCommand();
-                    comm.CommandText = sb1.ToString();
+                    DbCommand comm = _SQLiteConn.CreateCommand();
+                    comm.CommandText = sql.ToString();
                     comm.ExecuteNonQuery();
                 }
                 catch (System.Exception ex)

@@ -415,7 +415,7 @@ namespace DBTool
             // Only managed objects are held, so a call with disposing false releases nothing.
             if (disposing)
             {
-                // After Dispose this field is null, so AddVertionInfo and DelVertionInfo throw
+                // After Dispose this field is null, so AddVersionInfo and DelVersionInfo throw
                 // NullReferenceException if called afterwards.
                 if (_sqlMaintenance != null)
                 {
@@ -445,7 +445,7 @@ namespace DBTool
         /// </summary>
         /// <param name="exeDistinction">変換区分</param>
         /// <param name="dbVersion">dbバージョン</param>
-        public void AddVertionInfo(string exeDistinction, string dbVersion)
+        public void AddVersionInfo(string exeDistinction, string dbVersion)
         {
             // Writes a version entry in one transaction on the "Conv" connection, the same
             // connection name ApplyOldDatabase uses.
@@ -468,15 +468,15 @@ namespace DBTool
         /// <summary>
         /// バージョン情報の削除
         /// </summary>
-        public void DelVertionInfo()
+        public void DelVersionInfo()
         {
             // Removes the version entry in one transaction on "Conv". Nothing is assigned first,
-            // so any ExeDistinction or DBVersion left by an earlier AddVertionInfo call is still
+            // so any ExeDistinction or DBVersion left by an earlier AddVersionInfo call is still
             // on the instance when the callback runs.
             APLog.Print(APLog.TRACE_LOG, APLog.LogLevel.INFO, "DataBaseMaintenance.DelVersionInfo()");
 
             DBConnection.ExecTransCommandCallback callback = new DBConnection.ExecTransCommandCallback(_sqlMaintenance.DelVersionInfo);
-            // As in AddVertionInfo, exceptions are not caught here and propagate to the caller.
+            // As in AddVersionInfo, exceptions are not caught here and propagate to the caller.
             DBConnection.ExecTransCommand("Conv", callback);
         }
 

@@ -25,16 +25,16 @@ namespace DBTool
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Exclamation,
                             MessageBoxDefaultButton.Button1,
-                            (MessageBoxOptions)0
+                            0
                         );
                 return;
             }
             // The first element of the returned version is taken as the major version; a
             // non-numeric value makes Convert.ToInt32 throw.
-            int SqlVersion = Convert.ToInt32(CapabilityInfoManager.Instance.GetSqlServerVersion()[0]);
+            int sqlVersion = Convert.ToInt32(CapabilityInfoManager.Instance.GetSqlServerVersion()[0]);
             // Only major versions 9 and 11 are accepted; any other value, including 10, falls
             // through to the same error message shown when the instance is missing.
-            if (SqlVersion == 9 || SqlVersion == 11)
+            if (sqlVersion == 9 || sqlVersion == 11)
             {
                 //マイグレーション用ストアドの作成
                 SqlMaintenance sqlm = new SqlMaintenance();
@@ -44,7 +44,7 @@ namespace DBTool
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new DBToolForm(SqlVersion));
+                Application.Run(new DBToolForm(sqlVersion));
             }
             else
             {
@@ -54,7 +54,7 @@ namespace DBTool
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Exclamation,
                             MessageBoxDefaultButton.Button1,
-                            (MessageBoxOptions)0
+                            0
                         );
             }
         }

@@ -68,7 +68,7 @@ namespace DBTool
 		private string _dbVersion;
 		private const int TIME_OUT_NUM = 200;
 		/// <summary>タイムアウト時間定義（タイムアウトしない）</summary>
-		private const int TIME_OUT_NUM_MAX = 2147483647;
+		private const int TIME_OUT_NUM_MAX = int.MaxValue;
 
 		#endregion
 		#region フィールド(254sp10移行後に除去予定)
@@ -557,7 +557,7 @@ namespace DBTool
 			SqlDataReader sdr = null;
 			// -9999 marks a run that never reached the point where the procedure's return value is
 			// stored.
-			Result = -9999;
+			Result = (int)MaintenanceRet.ExceptionError;
 
 			try
 			{
@@ -681,7 +681,7 @@ namespace DBTool
 				"SqlMaintenance.ChangeXpCmdShell()");
 
 			SqlDataReader sdr = null;
-			this.Result = -9999;
+			this.Result = (int)MaintenanceRet.ExceptionError;
 
 			try
 			{
@@ -1007,7 +1007,7 @@ namespace DBTool
 				APLog.LogLevel.INFO,
 				"SqlMaintenance.CreateSPASDBconv()");
 
-			Result = -9999;
+			Result = (int)MaintenanceRet.ExceptionError;
 			try
 			{
 
