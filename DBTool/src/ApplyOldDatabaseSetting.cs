@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using Lorvolin.Bus.Asx.FW.APLogLib;
+using Lorvolin.Bus.Asx.FW.Common;
 using Lorvolin.Bus.Asx.FW.DBConnectionLib;
 
 namespace DBTool
@@ -71,11 +72,11 @@ namespace DBTool
             // default and leaves lineup null, and that null is still passed on as BackupDBLineup.
             switch (backupDBLineup)
             {
-                case "190":
-                    lineup = "ASM20";
+                case ConstantManager.LINEUP_ASM20_VALUE:
+                    lineup = ConstantManager.LINEUP_ASM20_STRING;
                     break;
-                case "200":
-                    lineup = "ASM200";
+                case ConstantManager.LINEUP_ASM200_VALUE:
+                    lineup = ConstantManager.LINEUP_ASM200_STRING;
                     break;
                 default:
                     break;

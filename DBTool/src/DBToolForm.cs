@@ -544,8 +544,8 @@ namespace DBTool
                 }
 
                 // 対応する種別のバックアップのみ取込可能にする
-                if (!(_sqlMaintenance.BackupExeDistinction == "200"
-                   || _sqlMaintenance.BackupExeDistinction == "190"))
+                if (!(_sqlMaintenance.BackupExeDistinction == ConstantManager.LINEUP_ASM200_VALUE
+                   || _sqlMaintenance.BackupExeDistinction == ConstantManager.LINEUP_ASM20_VALUE))
                 {
                     _result = 9;
                     return;
@@ -609,7 +609,7 @@ namespace DBTool
                 dbTool.DelVersionInfo();
                 // The version row written depends on the backup kind: "300" for kind "200", and
                 // "290" for the only other accepted kind, "190". Both use "50".
-                if (_sqlMaintenance.BackupExeDistinction == "200") 
+                if (_sqlMaintenance.BackupExeDistinction == ConstantManager.LINEUP_ASM200_VALUE)
                 {
                     dbTool.AddVersionInfo("300", "50");
                 }
